@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 using System.Xml;
-using Brareza.NS;
 using Brareza.NS.ItemManagement;
-using Brareza.NS.Editors;
 using System.Runtime.InteropServices;
 
 namespace Brareza.ITAnalyticsServiceDesk.Resources

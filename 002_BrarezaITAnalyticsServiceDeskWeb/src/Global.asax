@@ -1,0 +1,1 @@
+<%@ Application Inherits="Brareza.ITAnalyticsServiceDesk.Web.Global" Language="C#" %>
