@@ -15,6 +15,11 @@ ln -s "$web" "$run/www/Brareza/ITAnalyticsServiceDesk"
 trap 'kill $(jobs -p) 2>/dev/null; wait' EXIT
 trap 'exit 0' TERM INT
 
+db_port=$(grep -o 'DbServer" value="[^"]*' "$web/web.config" | sed 's/.*,//')
+mono stubs/SqlServer/bin/SqlServer.exe "$db_port" > "$run/sqlserver.log" 2>&1 &
+until grep -q listening "$run/sqlserver.log"; do sleep 0.2; done
+(cd stubs/Console/bin && mono Brareza.NS.Console.exe install "$root/001_BrarezaITAnalyticsServiceDesk/src/Install/Installation.xml")
+
 fastcgi-mono-server4 /socket=tcp:127.0.0.1:9000 /applications=/Brareza/ITAnalyticsServiceDesk:"$web" > "$run/fastcgi.log" 2>&1 &
 cat > "$run/nginx.conf" <<CONF
 daemon off;
