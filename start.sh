@@ -43,5 +43,6 @@ http {
 }
 CONF
 nginx -c "$run/nginx.conf" &
+for p in 9000 $port; do until (exec 3<>/dev/tcp/127.0.0.1/$p) 2>/dev/null; do sleep 0.2; done; done
 echo "http://127.0.0.1:$port/Brareza/ITAnalyticsServiceDesk/"
 wait
