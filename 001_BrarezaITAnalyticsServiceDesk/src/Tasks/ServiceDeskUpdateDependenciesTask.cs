@@ -8,6 +8,7 @@ using Brareza.NS.ItemManagement;
 using Brareza.NS.StandardItems.Tasks;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Brareza.NS.Utilities;
 using Brareza.ITAnalyticsServiceDesk.Constants;
 using System.Data.SqlClient;
 using System.Data;
