@@ -103,6 +103,15 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 			}
 		}
 
+		/// <summary>
+		/// Makes the database server answer about twice a second, as a busy server does, until the
+		/// process that this gives is ended with kill -TERM.
+		/// </summary>
+		public static Process SlowDatabase()
+		{
+			return Process.Start("bash", "-c \"p=$(pgrep -f 'SqlServer[.]exe'); trap 'kill -CONT $p; exit' TERM; while :; do kill -STOP $p; sleep 0.5; kill -CONT $p; sleep 0.002; done\"");
+		}
+
 		public static string Events()
 		{
 			string file = Path.Combine(Root, ".run/events.log");

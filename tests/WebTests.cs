@@ -134,6 +134,32 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 		}
 
 		[Fact]
+		public void WhileTheTaskRunsTheProgressPanelShowsAndTheEventViewerFollowsTheTask()
+		{
+			Browser page = new Browser(served, "Settings.aspx");
+			System.Diagnostics.Process slow = Served.SlowDatabase();
+			try
+			{
+				page.Post("controlButtonsAdd", "txtLinkDataSource", "127.0.0.1,14330", "txtCatalog", "ServiceDesk", "txtUsername", "sd_reader", "txtPassword", "Desk#Pass1", "txtPasswordConfirm", "Desk#Pass1");
+				string task = System.Text.RegularExpressions.Regex.Match(page.Html, "vThreadID = '[^']+'").Value;
+				page.Post("btnRefresh");
+				Assert.True(page.Shows("btnLaunchEventViewer"));
+				Assert.False(page.Shows("txtUsername"));
+				page.Post("btnLaunchEventViewer");
+				Assert.Contains(task, page.Html);
+				Assert.Contains("vlaunchEventManagerOnLoad = true;", page.Html);
+			}
+			finally
+			{
+				System.Diagnostics.Process.Start("kill", "-TERM " + slow.Id).WaitForExit();
+				slow.WaitForExit();
+			}
+			Served.WaitForTask(page.Html);
+			page.Post("btnRefresh");
+			Assert.True(page.Shows("controlButtonsEdit"));
+		}
+
+		[Fact]
 		public void CancelAndRefreshPutTheFormBackToTheSavedState()
 		{
 			Browser page = new Browser(served, "Settings.aspx");
