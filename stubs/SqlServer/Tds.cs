@@ -211,54 +211,29 @@ namespace SqlServer
 		}
 
 		/// <summary>
-		/// Reads a parameter's type and value: character types, integers and bits.
+		/// Reads a parameter's type and value: NVARCHAR up to 4000 characters, INT, or NULL.
 		/// </summary>
 		private static string ReadValue(byte[] m, ref int at)
 		{
 			byte type = m[at++];
-			switch (type)
+			if (type == 0xE7 && BitConverter.ToUInt16(m, at) != 0xFFFF)
 			{
-				case 0xE7: case 0xA7: case 0xEF: case 0xAF:
-					Encoding encoding = type == 0xE7 || type == 0xEF ? Encoding.Unicode : Encoding.GetEncoding(1252);
-					bool plp = BitConverter.ToUInt16(m, at) == 0xFFFF;
-					at += 7;
-					if (!plp)
-					{
-						int size = BitConverter.ToUInt16(m, at);
-						at += 2;
-						if (size == 0xFFFF) return null;
-						at += size;
-						return encoding.GetString(m, at - size, size);
-					}
-					bool isNull = BitConverter.ToUInt64(m, at) == ulong.MaxValue;
-					at += 8;
-					MemoryStream text = new MemoryStream();
-					for (int chunk; !isNull && (chunk = BitConverter.ToInt32(m, at)) > 0; at += chunk)
-					{
-						at += 4;
-						text.Write(m, at, chunk);
-					}
-					at += isNull ? 0 : 4;
-					return isNull ? null : encoding.GetString(text.ToArray());
-				case 0x26: case 0x68:
-					at++;
-					int n = m[at++];
-					at += n;
-					return n == 0 ? null : Integer(m, at - n, n);
-				case 0x30: at += 1; return Integer(m, at - 1, 1);
-				case 0x32: at += 1; return Integer(m, at - 1, 1);
-				case 0x34: at += 2; return Integer(m, at - 2, 2);
-				case 0x38: at += 4; return Integer(m, at - 4, 4);
-				case 0x7F: at += 8; return Integer(m, at - 8, 8);
-				default: throw new SqlError(8016, "The parameter type 0x" + type.ToString("X2") + " is not supported.");
+				int size = BitConverter.ToUInt16(m, at + 7);
+				at += 9 + (size == 0xFFFF ? 0 : size);
+				return size == 0xFFFF ? null : Encoding.Unicode.GetString(m, at - size, size);
 			}
-		}
-
-		private static string Integer(byte[] m, int at, int size)
-		{
-			long value = 0;
-			for (int i = size - 1; i >= 0; i--) value = (value << 8) | m[at + i];
-			return (size == 1 ? value : size == 2 ? (short)value : size == 4 ? (int)value : value).ToString();
+			if (type == 0x26)
+			{
+				int size = m[at + 1];
+				at += 2 + size;
+				return size == 0 ? null : size == 8 ? BitConverter.ToInt64(m, at - 8).ToString() : size == 4 ? BitConverter.ToInt32(m, at - 4).ToString() : size == 2 ? BitConverter.ToInt16(m, at - 2).ToString() : m[at - 1].ToString();
+			}
+			if (type == 0x38)
+			{
+				at += 4;
+				return BitConverter.ToInt32(m, at - 4).ToString();
+			}
+			throw new SqlError(8016, "The parameter type 0x" + type.ToString("X2") + " is not supported.");
 		}
 	}
 
