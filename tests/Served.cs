@@ -69,15 +69,21 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 			Console("install", Path.Combine(Root, Install));
 		}
 
+		private static SqlConnection Connect()
+		{
+			SqlConnection connection = new SqlConnection("Data Source=127.0.0.1,14330;Initial Catalog=Brareza;User Id=brareza_app;Password=Platform#Pass1;");
+			connection.Open();
+			return connection;
+		}
+
 		/// <summary>
 		/// Runs a statement on the platform database, as its administrator would; gives the first
 		/// value, or the error's message.
 		/// </summary>
 		public static string Sql(string sql)
 		{
-			using (SqlConnection connection = new SqlConnection("Data Source=127.0.0.1,14330;Initial Catalog=Brareza;User Id=brareza_app;Password=Platform#Pass1;"))
+			using (SqlConnection connection = Connect())
 			{
-				connection.Open();
 				try
 				{
 					return Convert.ToString(new SqlCommand(sql, connection).ExecuteScalar());
@@ -94,9 +100,8 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 		/// </summary>
 		public static void Procedure(string name, params string[] parameters)
 		{
-			using (SqlConnection connection = new SqlConnection("Data Source=127.0.0.1,14330;Initial Catalog=Brareza;User Id=brareza_app;Password=Platform#Pass1;"))
+			using (SqlConnection connection = Connect())
 			{
-				connection.Open();
 				SqlCommand command = new SqlCommand(name, connection) { CommandType = System.Data.CommandType.StoredProcedure };
 				for (int i = 0; i < parameters.Length; i += 2) command.Parameters.AddWithValue(parameters[i], parameters[i + 1]);
 				command.ExecuteNonQuery();
