@@ -15,7 +15,6 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 	[Collection("Served")]
 	public class LibraryTests
 	{
-		private const string View = "SELECT top 1 * from vITAnalytics_SD_DateDim";
 		private static readonly Guid Task = new Guid("80af8fad-6bd4-439e-a5b0-be7868997300");
 
 		public LibraryTests()
@@ -51,12 +50,12 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 		{
 			string install = Path.Combine(Served.Root, Served.Install);
 			Served.Console("upgrade", install);
-			Assert.StartsWith("error: Invalid object name", Served.Sql(View));
+			Assert.StartsWith("error: Invalid object name", Served.Sql(Served.View));
 			Assert.Contains("Removed pack object Report ITAnalytics_SD_OpenIncidents", Served.Events());
 
 			ConfigureLinkedServer();
 			Served.Console("upgrade", install);
-			Assert.Equal("2026-01-05", Served.Sql(View));
+			Assert.Equal("2026-01-05", Served.Sql(Served.View));
 		}
 
 		[Fact]
@@ -69,7 +68,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 
 			Assert.Contains("Removed pack object Cube ITAnalytics_SD_Milestones", Served.Events());
 			Assert.DoesNotContain("ITAnalytics_SD_DSV", Served.Item(new Guid("ce7c50d0-7f50-413d-bb4a-44e28b60245a")));
-			Assert.StartsWith("error: Invalid object name", Served.Sql(View));
+			Assert.StartsWith("error: Invalid object name", Served.Sql(Served.View));
 			Assert.Equal("", Served.Sql("select name from sysobjects where name LIKE 'spITAnalytics%'"));
 			Assert.Equal("", Served.Sql("select name from sys.servers"));
 			Assert.Contains("<LinkedServerName />", Served.Item(Guids.ServiceDeskSettings));
@@ -123,7 +122,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 			task.Save();
 			Served.Console("task", Task.ToString());
 
-			Assert.Equal("2026-01-05", Served.Sql(View));
+			Assert.Equal("2026-01-05", Served.Sql(Served.View));
 			string events = string.Join("|", Array.FindAll(Served.Events().Split('\n'), l => l.Contains(task.TaskPID.ToString())).Select(l => l.Split('\t')[5]));
 			Assert.Equal("Started updating the Service Desk dependencies.|Regenerating the Service Desk views.|Regenerated the Service Desk views.|Completed updating the Service Desk dependencies.", events);
 		}

@@ -23,6 +23,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 		public static readonly string Root = FindRoot();
 		public const string Install = "001_BrarezaITAnalyticsServiceDesk/src/Install/Installation.xml";
 		public const string LinkedServer = "ITANALYTICS_SD_BRAREZA_127.0.0.1,14330_SERVICEDESK";
+		public const string View = "SELECT top 1 * from vITAnalytics_SD_DateDim";
 		public string Url;
 		private readonly Process start;
 
@@ -139,11 +140,19 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 		}
 
 		/// <summary>
+		/// The id of the update-dependencies task that a page started, from its client script.
+		/// </summary>
+		public static string TaskOf(string page)
+		{
+			return Regex.Match(page, "vThreadID = '([^']+)'").Groups[1].Value;
+		}
+
+		/// <summary>
 		/// Waits for the update-dependencies task that a page started, by its completion event.
 		/// </summary>
 		public static void WaitForTask(string page)
 		{
-			string task = Regex.Match(page, "vThreadID = '([^']+)'").Groups[1].Value;
+			string task = TaskOf(page);
 			for (int i = 0; i < 100 && !Regex.IsMatch(Events(), task + "\t.*Completed updating"); i++) Thread.Sleep(100);
 		}
 	}

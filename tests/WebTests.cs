@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Brareza.ITAnalyticsServiceDesk.Constants;
 using Xunit;
 
@@ -9,7 +10,6 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 	[Collection("Served")]
 	public class WebTests
 	{
-		private const string View = "SELECT top 1 * from vITAnalytics_SD_DateDim";
 		private readonly Served served;
 
 		public WebTests(Served served)
@@ -23,10 +23,17 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 			get { return Served.Item(Guids.ServiceDeskSettings); }
 		}
 
+		/// <summary>
+		/// The create form's fields for the service desk database on the stand-in.
+		/// </summary>
+		private static string[] Connection(string password, string confirmation, string catalog = "ServiceDesk")
+		{
+			return new[] { "txtLinkDataSource", "127.0.0.1,14330", "txtCatalog", catalog, "txtUsername", "sd_reader", "txtPassword", password, "txtPasswordConfirm", confirmation };
+		}
+
 		private Browser Add(string password, string confirmation, string catalog = "ServiceDesk")
 		{
-			Browser page = new Browser(served, "Settings.aspx").Post("controlButtonsAdd", "txtLinkDataSource", "127.0.0.1,14330", "txtCatalog", catalog,
-				"txtUsername", "sd_reader", "txtPassword", password, "txtPasswordConfirm", confirmation);
+			Browser page = new Browser(served, "Settings.aspx").Post("controlButtonsAdd", Connection(password, confirmation, catalog));
 			Served.WaitForTask(page.Html);
 			return page;
 		}
@@ -88,7 +95,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 			Assert.Equal(Served.LinkedServer, Served.Sql("select name from sys.servers"));
 			Assert.Contains("<LinkedServerName>" + Served.LinkedServer + "</LinkedServerName>", Settings);
 			Assert.Contains("<IncidentViewURL>http://localhost/ProcessManager</IncidentViewURL>", Settings);
-			Assert.Equal("2026-01-05", Served.Sql(View));
+			Assert.Equal("2026-01-05", Served.Sql(Served.View));
 		}
 
 		[Fact]
@@ -130,18 +137,18 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 			Assert.Contains("Info: The service desk connection has been deleted.", page.Html);
 			Assert.Equal("", Served.Sql("select name from sys.servers"));
 			Assert.Contains("<LinkedServerName />", Settings);
-			Assert.StartsWith("error: Invalid object name", Served.Sql(View));
+			Assert.StartsWith("error: Invalid object name", Served.Sql(Served.View));
 		}
 
 		[Fact]
 		public void WhileTheTaskRunsTheProgressPanelShowsAndTheEventViewerFollowsTheTask()
 		{
 			Browser page = new Browser(served, "Settings.aspx");
-			System.Diagnostics.Process slow = Served.SlowDatabase();
+			Process slow = Served.SlowDatabase();
 			try
 			{
-				page.Post("controlButtonsAdd", "txtLinkDataSource", "127.0.0.1,14330", "txtCatalog", "ServiceDesk", "txtUsername", "sd_reader", "txtPassword", "Desk#Pass1", "txtPasswordConfirm", "Desk#Pass1");
-				string task = System.Text.RegularExpressions.Regex.Match(page.Html, "vThreadID = '[^']+'").Value;
+				page.Post("controlButtonsAdd", Connection("Desk#Pass1", "Desk#Pass1"));
+				string task = "vThreadID = '" + Served.TaskOf(page.Html) + "'";
 				page.Post("btnRefresh");
 				Assert.True(page.Shows("btnLaunchEventViewer"));
 				Assert.False(page.Shows("txtUsername"));
@@ -151,7 +158,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 			}
 			finally
 			{
-				System.Diagnostics.Process.Start("kill", "-TERM " + slow.Id).WaitForExit();
+				Process.Start("kill", "-TERM " + slow.Id).WaitForExit();
 				slow.WaitForExit();
 			}
 			Served.WaitForTask(page.Html);

@@ -31,8 +31,7 @@ namespace Brareza.NS.ItemManagement
 	/// </summary>
 	public enum TreeNodeImage
 	{
-		Normal,
-		Selected
+		Normal
 	}
 
 	/// <summary>

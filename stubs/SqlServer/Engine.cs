@@ -506,6 +506,7 @@ namespace SqlServer
 		private Func<Result, Func<string[], string>> Term()
 		{
 			string token = Peek;
+			if (token == "") throw Syntax();
 			if (token.StartsWith("'") || token.StartsWith("N'"))
 			{
 				at++;
@@ -542,7 +543,7 @@ namespace SqlServer
 				Expect(")");
 				return inner;
 			}
-			if (token == "" || !(char.IsLetter(token[0]) || token[0] == '_' || token[0] == '[')) throw Syntax();
+			if (!(char.IsLetter(token[0]) || token[0] == '_' || token[0] == '[')) throw Syntax();
 			string column = Name().Last();
 			return from =>
 			{
