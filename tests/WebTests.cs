@@ -26,9 +26,9 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 		/// <summary>
 		/// The create form's fields for the service desk database on the stand-in.
 		/// </summary>
-		private static string[] Connection(string password, string confirmation, string catalog = "ServiceDesk")
+		private static string[] Connection(string password, string confirmation, string catalog = "ServiceDesk", string host = "127.0.0.1,14330")
 		{
-			return new[] { "txtLinkDataSource", "127.0.0.1,14330", "txtCatalog", catalog, "txtUsername", "sd_reader", "txtPassword", password, "txtPasswordConfirm", confirmation };
+			return new[] { "txtLinkDataSource", host, "txtCatalog", catalog, "txtUsername", "sd_reader", "txtPassword", password, "txtPasswordConfirm", confirmation };
 		}
 
 		private Browser Add(string password, string confirmation, string catalog = "ServiceDesk")
@@ -111,6 +111,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 		[Fact]
 		public void EditReplacesTheServerSavesAChangedUrlAndRefusesAnEmptyOne()
 		{
+			Browser stale = new Browser(served, "Settings.aspx");
 			Browser page = Added();
 			page.Post("controlButtonsEdit", "txtUsername", "sd_reader", "txtPassword", "Desk#Pass1", "txtPasswordConfirm", "Desk#Pass1", "txtIncidentViewURL", "");
 			Assert.Contains("Error: Enter the server, database, user name, password, password confirmation and incident view URL.", page.Html);
@@ -121,6 +122,13 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 			Assert.Contains("Info: The service desk connection has been changed.", page.Html);
 			Assert.Contains("<IncidentViewURL>http://localhost/Incidents</IncidentViewURL>", Settings);
 			Assert.Equal(Served.LinkedServer, Served.Sql("select name from sys.servers"));
+
+			// A create form opened before the server was saved edits it, here to another host name.
+			stale.Post("controlButtonsAdd", Connection("Desk#Pass1", "Desk#Pass1", host: "localhost,14330"));
+			Served.WaitForTask(stale.Html);
+			Assert.Contains("Info: The service desk connection has been changed.", stale.Html);
+			Assert.Contains("<LinkedServerName>ITANALYTICS_SD_BRAREZA_LOCALHOST,14330_SERVICEDESK</LinkedServerName>", Settings);
+			Assert.Equal("", Served.Sql("select name from sys.servers where name = '" + Served.LinkedServer + "'"));
 		}
 
 		[Fact]

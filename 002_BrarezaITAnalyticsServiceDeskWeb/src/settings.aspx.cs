@@ -73,6 +73,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 		protected System.Web.UI.WebControls.Button btnRefresh;
 
 		private bool m_incidentViewURLChanged;
+		private bool m_linkedServerLoadFailed;
 
 		private Brareza.ITAnalyticsServiceDesk.Resources.Settings myServiceDeskSettings = new Brareza.ITAnalyticsServiceDesk.Resources.Settings();
 		public string sCulture = string.Empty;
@@ -185,8 +186,12 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 					}
 				}
 				// Clears messages added earlier in this request, such as a warning from
-				// PackInBadState; only an early return keeps them.
-				StatusPanelControl1.RemoveAllMessages();
+				// PackInBadState; only an early return, or the error of a failed load of the saved
+				// settings in Page_Init, keeps them.
+				if (!m_linkedServerLoadFailed)
+				{
+					StatusPanelControl1.RemoveAllMessages();
+				}
 			}
 			catch (Exception error)
 			{
@@ -597,12 +602,12 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
                     // Reads the schema that owns PageDefinition on the remote catalog;
                     // ExecuteScalar returns null when no such table exists, so the ToString call
                     // throws and the catch drops the server being tested.
-                    command2.CommandText = "SELECT TABLE_SCHEMA FROM [" + prefix.ToUpper() + servername.ToUpper() + "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) + "].[INFORMATION_SCHEMA].[TABLES] Where TABLE_NAME = 'PageDefinition'";
+                    command2.CommandText = "SELECT TABLE_SCHEMA FROM [" + server.ToUpper() + "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) + "].[INFORMATION_SCHEMA].[TABLES] Where TABLE_NAME = 'PageDefinition'";
                     string SchemeITAcommand = command2.ExecuteScalar().ToString();
 
                     // Same lookup for the table that holds the process manager URL; the two
                     // schemas can differ, so each is found separately and used below.
-                    command2.CommandText = "SELECT TABLE_SCHEMA FROM [" + prefix.ToUpper() + servername.ToUpper() + "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) + "].[INFORMATION_SCHEMA].[TABLES] Where TABLE_NAME = 'profile_service_desk_settings'";
+                    command2.CommandText = "SELECT TABLE_SCHEMA FROM [" + server.ToUpper() + "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) + "].[INFORMATION_SCHEMA].[TABLES] Where TABLE_NAME = 'profile_service_desk_settings'";
                     string SchemePMcommand = command2.ExecuteScalar().ToString();
 
                     // Lets finally test both components of the url - The one managed by ITA and the one managed by PM in order to create a fulyl qualified URL.
@@ -611,17 +616,16 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 					// Builds the incident URL from both remote tables only to prove the query
 					// runs; the result is discarded, and a failure here still lands in the catch
 					// and drops the server.
-					commandURL.CommandText = "select process_manager_url + (select URLToPage from [" + prefix.ToUpper() + servername.ToUpper() + "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) +"].[" + SchemeITAcommand + "].PageDefinition where PageID = 'e21769a7-b6fb-4725-8963-7752d33feb88') + '?PageID=e21769a7-b6fb-4725-8963-7752d33feb88&ReportSessionID='" +
-						"from ["+ prefix.ToUpper() + servername.ToUpper()+"].["+Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier)+"].["+ SchemePMcommand+"].profile_service_desk_settings";
+					commandURL.CommandText = "select process_manager_url + (select URLToPage from [" + server.ToUpper() + "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) +"].[" + SchemeITAcommand + "].PageDefinition where PageID = 'e21769a7-b6fb-4725-8963-7752d33feb88') + '?PageID=e21769a7-b6fb-4725-8963-7752d33feb88&ReportSessionID='" +
+						"from ["+ server.ToUpper()+"].["+Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier)+"].["+ SchemePMcommand+"].profile_service_desk_settings";
                     commandURL.ExecuteScalar();
 
                     // Check that when test goes OK, we can continue.
 
                     SqlCommand command3 = (SqlCommand)context.CreateCommand();
                     command3.CommandType = CommandType.Text;
-                    // OPENQUERY runs on the remote side and takes the raw linked server name
-                    // passed in, not the prefixed name built from the text boxes, so this check
-                    // targets exactly the server under test.
+                    // OPENQUERY runs on the remote side and, like the queries above, goes through
+                    // the linked server passed in, so this check targets exactly the server under test.
                     command3.CommandText = "select name from OPENQUERY([" + server + "], 'SELECT name FROM sysobjects where name = ''SLAMilestone''')";
                     object updateDBcheck = command3.ExecuteScalar();
 
@@ -697,6 +701,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 			}
 			catch (Exception e)
 			{
+				m_linkedServerLoadFailed = true;
                 ((Settings)Page).AddError(ResMgr.GetString("sError_4") + " " + myServiceDeskSettings.LinkedServerName + " " + ResMgr.GetString("sError_5"));
                 EventLog.ReportException(ResMgr.GetString("sError_6") + " " + myServiceDeskSettings.LinkedServerName + ResMgr.GetString("sError_7"), e);
 			}
@@ -835,7 +840,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 						//Drop temp server
 						DropServer(prefix + "TRYME");
 						//Drop any existing server and clean up resource item 
-						DropServer(prefix + servName);
+						DropServer(myServiceDeskSettings.LinkedServerName);
 
 						//Recreate a new server with new values
 						CreateLinkedServer();
