@@ -193,24 +193,26 @@ namespace Brareza.ITAnalyticsServiceDesk
 				{
 					connString = "Data Source=" + DbConfiguration.Server + ";Initial Catalog=" + DbConfiguration.Catalog + ";User Id=" + DbConfiguration.User + ";Password=" + DbConfiguration.Password + ";";
 				}
-				SqlConnection sqlConnection = new SqlConnection(connString);
-				SqlCommand sqlCommand;
+				using (SqlConnection sqlConnection = new SqlConnection(connString))
+				{
+					SqlCommand sqlCommand;
 
-				sqlConnection.Open();
-				sqlCommand = sqlConnection.CreateCommand();
-				sqlCommand.CommandType = CommandType.StoredProcedure;
-				sqlCommand.CommandText = "spITAnalytics_SD_DeleteViews";
-				// If any step throws, the later drops are skipped and the connection is left open,
-				// since the catch is empty.
-				sqlCommand.ExecuteNonQuery();
-				sqlCommand.CommandType = CommandType.Text;
-				sqlCommand.CommandText = "drop proc spITAnalytics_SD_CreateViews";
-				sqlCommand.ExecuteNonQuery();
-				sqlCommand.CommandType = CommandType.Text;
-				sqlCommand.CommandText = "drop proc spITAnalytics_SD_DeleteViews";
-				sqlCommand.ExecuteNonQuery();
-				sqlCommand.Dispose();
-				sqlConnection.Close();
+					sqlConnection.Open();
+					sqlCommand = sqlConnection.CreateCommand();
+					sqlCommand.CommandType = CommandType.StoredProcedure;
+					sqlCommand.CommandText = "spITAnalytics_SD_DeleteViews";
+					// If any step throws, the later drops are skipped; the using block still closes
+					// the connection before the empty catch.
+					sqlCommand.ExecuteNonQuery();
+					sqlCommand.CommandType = CommandType.Text;
+					sqlCommand.CommandText = "drop proc spITAnalytics_SD_CreateViews";
+					sqlCommand.ExecuteNonQuery();
+					sqlCommand.CommandType = CommandType.Text;
+					sqlCommand.CommandText = "drop proc spITAnalytics_SD_DeleteViews";
+					sqlCommand.ExecuteNonQuery();
+					sqlCommand.Dispose();
+					sqlConnection.Close();
+				}
 			}
 			catch (Exception)
 			{
@@ -246,18 +248,20 @@ namespace Brareza.ITAnalyticsServiceDesk
 					connString = "Data Source=" + DbConfiguration.Server + ";Initial Catalog=" + DbConfiguration.Catalog + ";User Id=" + DbConfiguration.User + ";Password=" + DbConfiguration.Password + ";";
 				}
 
-				SqlConnection sqlConnection = new SqlConnection(connString);
-				sqlConnection.Open();
-				SqlCommand sqlCommand = new SqlCommand("sp_dropserver", sqlConnection);
-				sqlCommand.CommandType = CommandType.StoredProcedure;
-				// A null name throws NullReferenceException here, which the empty catch swallows,
-				// so no server is dropped.
-				sqlCommand.Parameters.Add(new SqlParameter("@server", servername.ToUpper()));
-				// This removes the remote login mappings together with the server.
-				sqlCommand.Parameters.Add(new SqlParameter("@droplogins", "droplogins"));
-				sqlCommand.ExecuteNonQuery();
-				sqlCommand.Dispose();
-				sqlConnection.Close();
+				using (SqlConnection sqlConnection = new SqlConnection(connString))
+				{
+					sqlConnection.Open();
+					SqlCommand sqlCommand = new SqlCommand("sp_dropserver", sqlConnection);
+					sqlCommand.CommandType = CommandType.StoredProcedure;
+					// A null name throws NullReferenceException here, which the empty catch swallows
+					// once the using block has closed the connection, so no server is dropped.
+					sqlCommand.Parameters.Add(new SqlParameter("@server", servername.ToUpper()));
+					// This removes the remote login mappings together with the server.
+					sqlCommand.Parameters.Add(new SqlParameter("@droplogins", "droplogins"));
+					sqlCommand.ExecuteNonQuery();
+					sqlCommand.Dispose();
+					sqlConnection.Close();
+				}
 			}
 			catch (Exception)
 			{
