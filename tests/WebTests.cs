@@ -116,6 +116,8 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 			page.Post("controlButtonsEdit", "txtUsername", "sd_reader", "txtPassword", "Desk#Pass1", "txtPasswordConfirm", "Desk#Pass1", "txtIncidentViewURL", "");
 			Assert.Contains("Error: Enter the server, database, user name, password, password confirmation and incident view URL.", page.Html);
 			Assert.Contains("value=\"http://localhost/ProcessManager\"", page.Html);
+			page.Post("controlButtonsEdit", "txtUsername", "sd_reader", "txtPassword", "wrong", "txtPasswordConfirm", "wrong");
+			Assert.Contains("Error: The service desk connection could not be changed.", page.Html);
 
 			page.Post("controlButtonsEdit", "txtUsername", "sd_reader", "txtPassword", "Desk#Pass1", "txtPasswordConfirm", "Desk#Pass1", "txtIncidentViewURL", "http://localhost/Incidents");
 			Served.WaitForTask(page.Html);

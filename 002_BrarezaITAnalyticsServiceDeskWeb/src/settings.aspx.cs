@@ -1041,7 +1041,17 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 			else
 			{
 				myServiceDeskSettings.Load(Brareza.ITAnalyticsServiceDesk.Constants.Guids.ServiceDeskSettings);
-				if (EditLinkedServer()) {
+				// A failed connection test throws; it is logged and reported like a false result.
+				bool bEdited = false;
+				try
+				{
+					bEdited = EditLinkedServer();
+				}
+				catch (Exception ex)
+				{
+					EventLog.ReportException("Error occured attempting editing Linked Server", ex);
+				}
+				if (bEdited) {
 					txtLinkDataSource.Text = null;
 					txtCatalog.Text = null;
 					txtUsername.Text = null;
