@@ -807,7 +807,6 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
             bool bResult =false;
 			try
 			{
-				string servName = servername.ToUpper();
 				using (DatabaseContext context = DatabaseContext.GetContext())
 				{			
 			
