@@ -6,7 +6,7 @@ set -eu
 cd "$(dirname "$0")"
 root=$(pwd)
 run=$root/.run
-web=$root/002_BrarezaITAnalyticsServiceDeskWeb/src
+web=$root/Brareza.ITAnalyticsServiceDesk.Web/src
 port=8080
 [ -n "${NO_BUILD:-}" ] || dotnet build Brareza.slnx -nologo -v q
 rm -rf "$run"
@@ -18,7 +18,7 @@ trap 'exit 0' TERM INT
 db_port=$(grep -o 'DbServer" value="[^"]*' "$web/web.config" | sed 's/.*,//')
 mono stubs/SqlServer/bin/SqlServer.exe "$db_port" > "$run/sqlserver.log" 2>&1 &
 until grep -q listening "$run/sqlserver.log"; do sleep 0.2; done
-(cd stubs/Console/bin && mono Brareza.NS.Console.exe install "$root/001_BrarezaITAnalyticsServiceDesk/src/Install/Installation.xml")
+(cd stubs/Console/bin && mono Brareza.NS.Console.exe install "$root/Brareza.ITAnalyticsServiceDesk/src/Install/Installation.xml")
 
 fastcgi-mono-server4 /socket=tcp:127.0.0.1:9000 /applications=/Brareza/ITAnalyticsServiceDesk:"$web" > "$run/fastcgi.log" 2>&1 &
 cat > "$run/nginx.conf" <<CONF

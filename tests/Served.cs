@@ -21,7 +21,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Tests
 	public class Served : IDisposable
 	{
 		public static readonly string Root = FindRoot();
-		public const string Install = "001_BrarezaITAnalyticsServiceDesk/src/Install/Installation.xml";
+		public const string Install = "Brareza.ITAnalyticsServiceDesk/src/Install/Installation.xml";
 		public const string LinkedServer = "ITANALYTICS_SD_BRAREZA_127.0.0.1,14330_SERVICEDESK";
 		public const string View = "SELECT top 1 * from vITAnalytics_SD_DateDim";
 		public string Url;
