@@ -965,9 +965,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
             ResMgr = new BrarezaResourceManager(typeof(Brareza.ITAnalyticsServiceDesk.Web.Settings));
 			try
 			{ 
-				// Loads with a fixed ID written out here instead of the ServiceDeskSettings
-				// constant used elsewhere.
-				myServiceDeskSettings.Load(new Guid("9f832597-cbef-4398-b2b1-fb36fc5bf70a"));
+				myServiceDeskSettings.Load(Brareza.ITAnalyticsServiceDesk.Constants.Guids.ServiceDeskSettings);
 				if (txtLinkDataSource.Text.Length == 0 || txtCatalog.Text.Length == 0 || txtUsername.Text.Length == 0 || txtPassword.Text.Length == 0 || txtPasswordConfirm.Text.Length == 0)
 				{
 					((Settings)Page).AddError(ResMgr.GetString("sError_8"));
