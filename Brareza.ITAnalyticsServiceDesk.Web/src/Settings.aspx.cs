@@ -266,7 +266,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 					}
 					catch (Exception)
 					{
-						((Settings)Page).AddWarning(ResMgr.GetString("sPackInBadStateWarning"));
+						AddWarning(ResMgr.GetString("sPackInBadStateWarning"));
 						
 						controlButtonsEdit.Visible = false;
 						controlButtonsCancel.Visible = false;
@@ -328,7 +328,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
                 try
                 {
                     //Load webform
-                    string sSqlFilter = "SRV_NAME = '" + myServiceDeskSettings.LinkedServerName.ToString() + "'";
+                    string sSqlFilter = "SRV_NAME = '" + myServiceDeskSettings.LinkedServerName + "'";
 
                     DataRow[] foundRows;
                     foundRows = Configurations.Select(sSqlFilter, null,DataViewRowState.CurrentRows);
@@ -422,7 +422,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 					}
 					catch (Exception e)
 					{
-						((Settings)Page).AddError(ResMgr.GetString("sError_1"));
+						AddError(ResMgr.GetString("sError_1"));
 						EventLog.ReportException("Error removing ServiceDesk Connection", e);
 						// Returning true here and in the checks below counts as "in use", so the
 						// delete is refused whenever the check cannot finish.
@@ -432,7 +432,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 				
 				// The analytics types are reached by reflection, so the member names used below
 				// must match that assembly exactly.
-				Assembly itanassembly = Assembly.Load(itan.ToString());
+				Assembly itanassembly = Assembly.Load(itan);
 				                       
 				string ASDatabase = String.Empty;
 				string ASServer = String.Empty;
@@ -461,7 +461,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 						if (exists.ToUpper() == "TRUE")
 						{
 
-							((Settings)Page).AddError(ResMgr.GetString("sError_2"));
+							AddError(ResMgr.GetString("sError_2"));
 							return true;
 						}
 					}
@@ -469,7 +469,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 			}
 			catch (Exception e)
 			{
-					((Settings)Page).AddError(ResMgr.GetString("sError_3"));
+					AddError(ResMgr.GetString("sError_3"));
 					EventLog.ReportException("Error deleting ServiceDesk Connection", e);
 					return true;
 			}
@@ -702,7 +702,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 			catch (Exception e)
 			{
 				m_linkedServerLoadFailed = true;
-                ((Settings)Page).AddError(ResMgr.GetString("sError_4") + " " + myServiceDeskSettings.LinkedServerName + " " + ResMgr.GetString("sError_5"));
+                AddError(ResMgr.GetString("sError_4") + " " + myServiceDeskSettings.LinkedServerName + " " + ResMgr.GetString("sError_5"));
                 EventLog.ReportException(ResMgr.GetString("sError_6") + " " + myServiceDeskSettings.LinkedServerName + ResMgr.GetString("sError_7"), e);
 			}
 		}
@@ -931,7 +931,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 					// Runs only after the server drop succeeded; a failed drop throws before the
 					// views are deleted.
 					DeleteViews();
-                    ((Settings)Page).AddInfo(ResMgr.GetString("sInfo_1"));
+                    AddInfo(ResMgr.GetString("sInfo_1"));
 				}
 			}
 			else
@@ -942,7 +942,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 				// Regenerates the views against the cleared settings instead of just deleting
 				// them.
 				RegenerateViews();
-                ((Settings)Page).AddInfo(ResMgr.GetString("sInfo_2"));
+                AddInfo(ResMgr.GetString("sInfo_2"));
 			}
 			//Clears all textboxes
 			txtLinkDataSource.Text = null;
@@ -968,11 +968,11 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 				myServiceDeskSettings.Load(Brareza.ITAnalyticsServiceDesk.Constants.Guids.ServiceDeskSettings);
 				if (txtLinkDataSource.Text.Length == 0 || txtCatalog.Text.Length == 0 || txtUsername.Text.Length == 0 || txtPassword.Text.Length == 0 || txtPasswordConfirm.Text.Length == 0)
 				{
-					((Settings)Page).AddError(ResMgr.GetString("sError_8"));
+					AddError(ResMgr.GetString("sError_8"));
 				}
 				else if (String.Compare(txtPassword.Text, txtPasswordConfirm.Text) != 0)
 				{
-					((Settings)Page).AddError(ResMgr.GetString("sError_9"));
+					AddError(ResMgr.GetString("sError_9"));
 				}
 				else if (LinkedServerConfigured())
 				{
@@ -986,7 +986,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 						txtPassword.Text = null;
 						txtPasswordConfirm.Text = null;
 						toggleLinkedServerControls();
-                        ((Settings)Page).AddInfo(ResMgr.GetString("sInfo_3"));
+                        AddInfo(ResMgr.GetString("sInfo_3"));
 						// Views are rebuilt only after the new settings are saved, and they start
 						// a background task that the client script follows.
 						RegenerateViews();
@@ -1004,13 +1004,13 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 					txtPassword.Text = null;
 					txtPasswordConfirm.Text = null;
 					toggleLinkedServerControls();
-					((Settings)Page).AddInfo(ResMgr.GetString("sInfo_4"));
+					AddInfo(ResMgr.GetString("sInfo_4"));
 					RegenerateViews();
 				}
 			}
 			catch (Exception ex)
 			{
-                ((Settings)Page).AddError(ResMgr.GetString("sError_10"));
+                AddError(ResMgr.GetString("sError_10"));
                 EventLog.ReportException("Error occured attempting adding Linked Server", ex);
 			}
 
@@ -1027,13 +1027,13 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 			// reset to the saved URL.
 			if (txtLinkDataSource.Text.Length == 0 || txtCatalog.Text.Length == 0 || txtUsername.Text.Length == 0 || txtPassword.Text.Length == 0 || txtPasswordConfirm.Text.Length == 0 || txtIncidentViewURL.Text.Length == 0)
 			{
-                ((Settings)Page).AddError(ResMgr.GetString("sError_11"));
+                AddError(ResMgr.GetString("sError_11"));
 				myServiceDeskSettings.Load(Brareza.ITAnalyticsServiceDesk.Constants.Guids.ServiceDeskSettings);
 				txtIncidentViewURL.Text = myServiceDeskSettings.IncidentViewURL;
 			}
 			else if(String.Compare(txtPassword.Text, txtPasswordConfirm.Text) != 0)
 			{
-                ((Settings)Page).AddError(ResMgr.GetString("sError_12"));	
+                AddError(ResMgr.GetString("sError_12"));	
 			}
 			else
 			{
@@ -1055,11 +1055,11 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 					txtPassword.Text = null;
 					txtPasswordConfirm.Text = null;
 					toggleLinkedServerControls();
-					((Settings)Page).AddInfo(ResMgr.GetString("sInfo_5"));
+					AddInfo(ResMgr.GetString("sInfo_5"));
 					RegenerateViews();
 				} else 
 				{
-                    ((Settings)Page).AddError(ResMgr.GetString("sError_13"));	
+                    AddError(ResMgr.GetString("sError_13"));	
 				
 				}
 			}
