@@ -85,8 +85,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 			{
 				// Built from the local database catalog, so each local database gets its own
 				// linked server names; e.g. catalog "main" gives "ITANALYTICS_SD_MAIN_".
-				string sTemp = "ITANALYTICS_SD_" + DbConfiguration.Catalog.ToUpper() + "_";
-				return sTemp;
+				return "ITANALYTICS_SD_" + DbConfiguration.Catalog.ToUpper() + "_";
 			}
 			set
 			{
@@ -417,8 +416,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 						string sql = "SELECT top 1 Assembly from Class where Type like 'Brareza.ITAnalytics.ITAnalyticsSolution'";
 						SqlDataAdapter adapter = (SqlDataAdapter)context.CreateDataAdapter(sql);
 						adapter.Fill(result);
-						DataRow r = result.Rows[0];
-						itan = r["Assembly"].ToString();
+						itan = result.Rows[0]["Assembly"].ToString();
 					}
 					catch (Exception e)
 					{
@@ -572,8 +570,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 			}
 			catch(Exception e)
 			{
-				string errMsg = "Exception in Regenerate Views inside ServiceDesk Connections";
-				throw new AeXException(errMsg + e.Message,  e);
+				throw new AeXException("Exception in Regenerate Views inside ServiceDesk Connections" + e.Message, e);
 			}
 		}
 
@@ -665,10 +662,9 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 			try{
 				using(DatabaseContext context = DatabaseContext.GetContext())
 				{
-					string server = dropserver;
 					SqlCommand commandDropLogin = (SqlCommand)context.CreateCommand("sp_droplinkedsrvlogin");
 					commandDropLogin.CommandType = CommandType.StoredProcedure;
-					commandDropLogin.Parameters.Add(new SqlParameter("@rmtsrvname", server));
+					commandDropLogin.Parameters.Add(new SqlParameter("@rmtsrvname", dropserver));
 					// A null local login removes the mapping used for all local logins, which is
 					// how CreateLinkedServer added it.
 					commandDropLogin.Parameters.Add(new SqlParameter("@locallogin", System.DBNull.Value));
@@ -676,15 +672,14 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 				
 					SqlCommand commandDropServer = (SqlCommand)context.CreateCommand("sp_dropserver ");
 					commandDropServer.CommandType = CommandType.StoredProcedure;
-					commandDropServer.Parameters.Add(new SqlParameter("@server", server  ));
+					commandDropServer.Parameters.Add(new SqlParameter("@server", dropserver));
 					// Logins are dropped before the server itself.
 					commandDropServer.ExecuteNonQuery();
 				}
 			}
 			catch(Exception e)
 			{
-				string errMsg = "Exception in ServiceDesk Connections: ";
-				throw new AeXException(errMsg + e.Message, e);
+				throw new AeXException("Exception in ServiceDesk Connections: " + e.Message, e);
 			}
 		}
 
@@ -859,8 +854,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 			}
 			catch (Exception e)
 			{
-				string errMsg = "Exception in Edit ServiceDesk Connection: ";
-				throw new AeXException(errMsg + e.Message, e);
+				throw new AeXException("Exception in Edit ServiceDesk Connection: " + e.Message, e);
 			}
 			
 		}

@@ -138,8 +138,7 @@ namespace Brareza.ITAnalyticsServiceDesk
 						adapter.Fill(data);
 						// With no matching row this throws and the versioned fallback name above
 						// is kept.
-						DataRow row = data.Rows[0];
-						itaAssembly = row["Assembly"].ToString();
+						itaAssembly = data.Rows[0]["Assembly"].ToString();
 					}
 					catch (Exception)
 					{
@@ -287,8 +286,7 @@ namespace Brareza.ITAnalyticsServiceDesk
 			}
 			catch (Exception ex)
 			{
-				String exceptionMessage = "Exception in Regenerate Views inside ServiceDesk Connections";
-				throw new AeXException(exceptionMessage + ex.Message, ex);
+				throw new AeXException("Exception in Regenerate Views inside ServiceDesk Connections" + ex.Message, ex);
 			}
 
 		}
@@ -387,44 +385,37 @@ namespace Brareza.ITAnalyticsServiceDesk
 		/// </summary>
 		public string GetMap()
 		{
-			String temp = new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.DependencyMap.xml");
-			return temp;
+			return new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.DependencyMap.xml");
 		}
 
 		public string GetDeprecatedMap()
 		{
-			String temp = new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.DeprecatedMap.xml");
-			return temp;
+			return new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.DeprecatedMap.xml");
 		}
 
 		public string GetReportSQL2005(String name)
 		{
-			String temp = new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.Reports.SQL2005." + name + ".rdl");
-			return temp;
+			return new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.Reports.SQL2005." + name + ".rdl");
 		}
 
 		public string GetReportSQL2008(String name)
 		{
-			String temp = new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.Reports.SQL2008." + name + ".rdl");
-			return temp;
+			return new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.Reports.SQL2008." + name + ".rdl");
 		}
 
 		public string GetDimension(String name)
 		{
-			String temp = new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.Dimensions." + name + ".xmla");
-			return temp;
+			return new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.Dimensions." + name + ".xmla");
 		}
 
 		public string GetCube(String name)
 		{
-			String temp = new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.Cubes." + name + ".xmla");
-			return temp;
+			return new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.Cubes." + name + ".xmla");
 		}
 
 		public string GetDSV(String name)
 		{
-			String temp = new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.DSVs." + name + ".xmla");
-			return temp;
+			return new EmbeddedResourceTextReader().GetFromResources("Brareza.ITAnalyticsServiceDesk.Xml.DSVs." + name + ".xmla");
 		}
 	}
 	#endregion

@@ -106,8 +106,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Tasks
 					adapter.Fill(data);
 					// Throws IndexOutOfRange when no class row matches, which lands in the empty
 					// catch and keeps the fallback name.
-					DataRow row = data.Rows[0];
-					itaAssembly = row["Assembly"].ToString();
+					itaAssembly = data.Rows[0]["Assembly"].ToString();
 				}
 				catch (Exception)
 				{
