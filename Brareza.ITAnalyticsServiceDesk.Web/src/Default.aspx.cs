@@ -62,9 +62,9 @@ namespace Brareza.ITAnalyticsServiceDesk.Web
 
             // Collects the licensing details as HTML, each field preceded by a line break. If no
             // policy exists, this empty string stays in place.
-            string l = "";
+            string licenseStatus = "";
             // Clears the label first, so it is empty even if the loading that follows throws.
-            lblLicenseStatus.Text = l;
+            lblLicenseStatus.Text = licenseStatus;
             // Initialize the Language Resource;
             base.ResMgr = new BrarezaResourceManager(typeof(Default));
             // Initialize the label text in your .aspx with a language specific resource.
@@ -78,34 +78,34 @@ namespace Brareza.ITAnalyticsServiceDesk.Web
             {
                 // Only the first policy for this product is shown. When the array is empty, no
                 // fields are added.
-                ILicensingPolicy[] z = LicensingPolicy.GetInstancesByProduct(Constants.Guids.Product);
-                if (z.Length > 0)
+                ILicensingPolicy[] policies = LicensingPolicy.GetInstancesByProduct(Constants.Guids.Product);
+                if (policies.Length > 0)
                 {
-                    l += "<br>AllowedTrialDays: " + z[0].AllowedTrialDays.ToString();
-                    l += "<br>AllowedTrialLicenses: " + z[0].AllowedTrialLicenses.ToString();
-                    l += "<br>AllowUpgrade: " + z[0].AllowUpgrade.ToString();
-                    l += "<br>Expired: " + z[0].Expired.ToString();
-                    l += "<br>AllowedTrialDays: " + z[0].AllowedTrialDays.ToString();
+                    licenseStatus += "<br>AllowedTrialDays: " + policies[0].AllowedTrialDays.ToString();
+                    licenseStatus += "<br>AllowedTrialLicenses: " + policies[0].AllowedTrialLicenses.ToString();
+                    licenseStatus += "<br>AllowUpgrade: " + policies[0].AllowUpgrade.ToString();
+                    licenseStatus += "<br>Expired: " + policies[0].Expired.ToString();
+                    licenseStatus += "<br>AllowedTrialDays: " + policies[0].AllowedTrialDays.ToString();
                     // InUseLicenses() is called here on every page load, and the value shown is
                     // only its count.
-                    l += "<br>InUseLicenses().Count: " + z[0].InUseLicenses().Count.ToString();
-                    l += "<br>ProductInUseCount: " + z[0].ProductInUseCount.ToString();
-                    l += "<br>Status: " + z[0].Status.ToString();
+                    licenseStatus += "<br>InUseLicenses().Count: " + policies[0].InUseLicenses().Count.ToString();
+                    licenseStatus += "<br>ProductInUseCount: " + policies[0].ProductInUseCount.ToString();
+                    licenseStatus += "<br>Status: " + policies[0].Status.ToString();
                     // The License.* fields come from the license attached to the policy. If
                     // License is null, the exception ends the listing at this point.
-                    l += "<br>License.AllowedTrialDays: " + z[0].License.AllowedTrialDays.ToString();
-                    l += "<br>License.AllowedTrialLicenses: " + z[0].License.AllowedTrialLicenses.ToString();
-                    l += "<br>License.AllowUpgrade: " + z[0].License.AllowUpgrade.ToString();
-                    l += "<br>License.AupDate: " + z[0].License.AupDate.ToString();
-                    l += "<br>License.Count: " + z[0].License.Count.ToString();
-                    l += "<br>License.Expired: " + z[0].License.Expired.ToString();
-                    l += "<br>License.LicenseType: " + z[0].License.LicenseType.ToString();
-                    l += "<br>License.NotAfter: " + z[0].License.NotAfter.ToString();
-                    l += "<br>License.NotBefore: " + z[0].License.NotBefore.ToString();
-                    l += "<br>License.ProductName: " + z[0].License.ProductName.ToString();
-                    l += "<br>License.Status: " + z[0].License.Status.ToString();
-                    l += "<br>License.TerminationDate: " + z[0].License.TerminationDate.ToString();
-                    l += "<br>License.Trial: " + z[0].License.Trial.ToString();
+                    licenseStatus += "<br>License.AllowedTrialDays: " + policies[0].License.AllowedTrialDays.ToString();
+                    licenseStatus += "<br>License.AllowedTrialLicenses: " + policies[0].License.AllowedTrialLicenses.ToString();
+                    licenseStatus += "<br>License.AllowUpgrade: " + policies[0].License.AllowUpgrade.ToString();
+                    licenseStatus += "<br>License.AupDate: " + policies[0].License.AupDate.ToString();
+                    licenseStatus += "<br>License.Count: " + policies[0].License.Count.ToString();
+                    licenseStatus += "<br>License.Expired: " + policies[0].License.Expired.ToString();
+                    licenseStatus += "<br>License.LicenseType: " + policies[0].License.LicenseType.ToString();
+                    licenseStatus += "<br>License.NotAfter: " + policies[0].License.NotAfter.ToString();
+                    licenseStatus += "<br>License.NotBefore: " + policies[0].License.NotBefore.ToString();
+                    licenseStatus += "<br>License.ProductName: " + policies[0].License.ProductName.ToString();
+                    licenseStatus += "<br>License.Status: " + policies[0].License.Status.ToString();
+                    licenseStatus += "<br>License.TerminationDate: " + policies[0].License.TerminationDate.ToString();
+                    licenseStatus += "<br>License.Trial: " + policies[0].License.Trial.ToString();
                 }
             }
             catch (Exception)
@@ -113,7 +113,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web
             }
             // Assigned as label text, so the accumulated <br> tags are rendered as line breaks in
             // the page.
-            lblLicenseStatus.Text = l;
+            lblLicenseStatus.Text = licenseStatus;
         }
     }
 }

@@ -398,10 +398,10 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 				// map; duplicates are checked only once.
 				foreach (XmlNode dependancy in map.SelectNodes("//Cube/Dependency"))
 				{
-					string mod = dependancy.Attributes["DependentDsvID"].Value;
-					if(!DSVs.Contains(mod))
+					string dsvID = dependancy.Attributes["DependentDsvID"].Value;
+					if(!DSVs.Contains(dsvID))
 					{
-						DSVs.Add(mod);
+						DSVs.Add(dsvID);
 					}
 				}
 				string itan = ("Brareza.ITAnalytics, Version=7.0.0.0, Culture=neutral, PublicKeyToken=e6a16ca321c1982f");
@@ -434,12 +434,12 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 				                       
 				string ASDatabase = String.Empty;
 				string ASServer = String.Empty;
-				object a = itanassembly.CreateInstance("Brareza.ITAnalytics.Resources.ITAnalyticsConnections");
+				object connections = itanassembly.CreateInstance("Brareza.ITAnalytics.Resources.ITAnalyticsConnections");
 
-				a.GetType().InvokeMember("Load", BindingFlags.InvokeMethod, null, a, new object[] {new Guid("ce7c50d0-7f50-413d-bb4a-44e28b60245a")});
+				connections.GetType().InvokeMember("Load", BindingFlags.InvokeMethod, null, connections, new object[] {new Guid("ce7c50d0-7f50-413d-bb4a-44e28b60245a")});
 
-				ASDatabase = a.GetType().InvokeMember("ASDatabase", BindingFlags.GetProperty, null, a,null).ToString();
-				ASServer = a.GetType().InvokeMember("ASServer", BindingFlags.GetProperty, null, a,null).ToString();
+				ASDatabase = connections.GetType().InvokeMember("ASDatabase", BindingFlags.GetProperty, null, connections,null).ToString();
+				ASServer = connections.GetType().InvokeMember("ASServer", BindingFlags.GetProperty, null, connections,null).ToString();
 							
 				if (ASDatabase == string.Empty || ASServer == string.Empty)
 				{
@@ -527,18 +527,18 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 		{
 			ServiceDeskUpdateDependenciesTask ServiceDeskTask= new ServiceDeskUpdateDependenciesTask();
 			ServiceDeskTask.Load(new Guid("80af8fad-6bd4-439e-a5b0-be7868997300"));
-			Guid task = Guid.NewGuid();
+			Guid taskGuid = Guid.NewGuid();
 			// A task that is already running is attached to, not started again; the page just
 			// follows its existing ID.
 			if (ServiceDeskTask.IsRunning)
 			{
-				task = ServiceDeskTask.TaskPID;
+				taskGuid = ServiceDeskTask.TaskPID;
 			}
 			else
 			{
 				// The new ID is saved before the start so a later load of the task reports this
 				// run.
-				ServiceDeskTask.TaskPID  = task;
+				ServiceDeskTask.TaskPID = taskGuid;
 				ServiceDeskTask.Save();
 				Hashtable paramTable = new Hashtable();
 				paramTable.Add("CurrentCulture", CultureInfo.CurrentUICulture);
@@ -547,7 +547,7 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 
 			//Load webform
 			string jsSetValues = "<script language=javascript>\n";
-			jsSetValues += "vThreadID = '" + task.ToString() + "';\n";  
+			jsSetValues += "vThreadID = '" + taskGuid.ToString() + "';\n";  
 			jsSetValues += "vCloseEventMsg = encodeURI('" + Escaping.Escape(ResMgr.GetString("sCompletedUpdatingDependencies"), EscapeFor.HtmlAttribute) + "');\n";
 			jsSetValues += "vlaunchEventManagerOnLoad = true;\n";	
 			jsSetValues += "vButtonToClickOnReturn = '" + btnRefresh.ID + "';\n";
@@ -600,21 +600,21 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
                     // ExecuteScalar returns null when no such table exists, so the ToString call
                     // throws and the catch drops the server being tested.
                     command2.CommandText = "SELECT TABLE_SCHEMA FROM [" + server.ToUpper() + "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) + "].[INFORMATION_SCHEMA].[TABLES] Where TABLE_NAME = 'PageDefinition'";
-                    string SchemeITAcommand = command2.ExecuteScalar().ToString();
+                    string schemaITA = command2.ExecuteScalar().ToString();
 
                     // Same lookup for the table that holds the process manager URL; the two
                     // schemas can differ, so each is found separately and used below.
                     command2.CommandText = "SELECT TABLE_SCHEMA FROM [" + server.ToUpper() + "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) + "].[INFORMATION_SCHEMA].[TABLES] Where TABLE_NAME = 'profile_service_desk_settings'";
-                    string SchemePMcommand = command2.ExecuteScalar().ToString();
+                    string schemaPM = command2.ExecuteScalar().ToString();
 
-                    // Lets finally test both components of the url - The one managed by ITA and the one managed by PM in order to create a fulyl qualified URL.
+                    // Lets finally test both components of the url - The one managed by ITA and the one managed by PM in order to create a fully qualified URL.
                     SqlCommand commandURL = (SqlCommand)context.CreateCommand();
                     commandURL.CommandType = CommandType.Text;
 					// Builds the incident URL from both remote tables only to prove the query
 					// runs; the result is discarded, and a failure here still lands in the catch
 					// and drops the server.
-					commandURL.CommandText = "select process_manager_url + (select URLToPage from [" + server.ToUpper() + "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) +"].[" + SchemeITAcommand + "].PageDefinition where PageID = 'e21769a7-b6fb-4725-8963-7752d33feb88') + '?PageID=e21769a7-b6fb-4725-8963-7752d33feb88&ReportSessionID='" +
-						"from ["+ server.ToUpper()+"].["+Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier)+"].["+ SchemePMcommand+"].profile_service_desk_settings";
+					commandURL.CommandText = "select process_manager_url + (select URLToPage from [" + server.ToUpper() + "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) +"].[" + schemaITA + "].PageDefinition where PageID = 'e21769a7-b6fb-4725-8963-7752d33feb88') + '?PageID=e21769a7-b6fb-4725-8963-7752d33feb88&ReportSessionID='" +
+						"from ["+ server.ToUpper()+"].["+Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier)+"].["+ schemaPM+"].profile_service_desk_settings";
                     commandURL.ExecuteScalar();
 
                     // Check that when test goes OK, we can continue.
@@ -761,8 +761,8 @@ namespace Brareza.ITAnalyticsServiceDesk.Web{
 						command.CommandText = "SELECT TABLE_SCHEMA FROM [" + prefix.ToUpper() + servername.ToUpper() + "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) + "].[INFORMATION_SCHEMA].[TABLES] Where TABLE_NAME = 'profile_service_desk_settings'" ;
 						// Throws when the remote settings table is missing, and the settings are
 						// then not saved.
-						string SchemePMcommand = command.ExecuteScalar().ToString();
-						string sqlURLResult = "select process_manager_url from [" + myServiceDeskSettings.LinkedServerName+ "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) +"].[" + SchemePMcommand + "].profile_service_desk_settings";
+						string schemaPM = command.ExecuteScalar().ToString();
+						string sqlURLResult = "select process_manager_url from [" + myServiceDeskSettings.LinkedServerName+ "].[" + Escaping.Escape(txtCatalog.Text, EscapeFor.SqlIdentifier) +"].[" + schemaPM + "].profile_service_desk_settings";
 						SqlCommand commandURLResult = (SqlCommand)context.CreateCommand();
 						commandURLResult.CommandType = CommandType.Text;
 						commandURLResult.CommandText = sqlURLResult;
