@@ -60,17 +60,15 @@ namespace Brareza.ITAnalyticsServiceDesk.Tasks
 
 		protected override object OnExecuteTask(Hashtable taskArgs)
 		{
+			try
 			{
-				try
-				{
-					// Falls back to en-US when the argument is absent or is not a valid culture
-					// name, so resource strings still resolve.
-					Thread.CurrentThread.CurrentUICulture = new CultureInfo(taskArgs["CurrentCulture"].ToString());
-				}
-				catch (Exception)
-				{
-					Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
-				}
+				// Falls back to en-US when the argument is absent or is not a valid culture
+				// name, so resource strings still resolve.
+				Thread.CurrentThread.CurrentUICulture = new CultureInfo(taskArgs["CurrentCulture"].ToString());
+			}
+			catch (Exception)
+			{
+				Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
 			}
 			try
 			{
